@@ -60,7 +60,7 @@ namespace BraroTec.ProcessingService.Core.DataAccess
                 }
                 // Shrinking after every batch of deletes frees space in the file, at the cost of
                 // rewriting it each time.
-                db.Shrink();
+                db.Rebuild();
             }
         }
 
@@ -69,7 +69,7 @@ namespace BraroTec.ProcessingService.Core.DataAccess
             using (var db = new LiteDatabase(databaseFilePath))
             {
                 db.DropCollection(databaseTypeIdentifier);
-                db.Shrink();
+                db.Rebuild();
             }
         }
 
@@ -90,7 +90,7 @@ namespace BraroTec.ProcessingService.Core.DataAccess
         {
             using (var db = new LiteDatabase(databaseFilePath))
             {
-                db.Shrink();
+                db.Rebuild();
             }
         }
     }

@@ -10,6 +10,7 @@ namespace BraroTec.ProcessingService.Core
     /// Base class for runnables that take one kind of parameters; events are not serialized, so
     /// copies carry no subscribers.
     /// </summary>
+    [Serializable]
     public abstract class RunnableBase<T> : IParametrizableRunnable<T> 
         where T : TaskParameters
     {

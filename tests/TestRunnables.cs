@@ -4,6 +4,7 @@ using System.ComponentModel;
 using System.Linq;
 using System.Threading;
 using BraroTec.ProcessingService.Core;
+using BraroTec.ProcessingService.TaskDefinitions;
 using Xunit;
 
 // PriorityTask.StatusChanged is static and every scheduler stays subscribed to it.
@@ -28,6 +29,36 @@ namespace BraroTec.ProcessingService.Core.Tests
         public int TaskId { get; set; }
 
         public object Process(CancellationToken cancellationToken) => work(cancellationToken);
+    }
+
+    [Serializable]
+    public class EchoParameters : TaskParameters
+    {
+        public string Text { get; set; }
+    }
+
+    public class UnregisteredParameters : TaskParameters
+    {
+    }
+
+    /// <summary>
+    /// Returns its text after reporting the progress 50, 20 and 150.
+    /// </summary>
+    [Serializable]
+    public class EchoRunnable : RunnableBase<EchoParameters>
+    {
+        public override object Process(CancellationToken token)
+        {
+            Progress = 50;
+            Progress = 20;
+            Progress = 150;
+            return Parameters.Text;
+        }
+    }
+
+    public class LiveTrackerRunnable : RunnableBase<LiveTrackerTaskParameters>
+    {
+        public override object Process(CancellationToken token) => "live";
     }
 
     /// <summary>

@@ -127,10 +127,10 @@ namespace BraroTec.ProcessingService.Core
                     tracer.CounterEvent(Level.Finer, "Actions faulted", Interlocked.Increment(ref faulted));
                     tracer.CounterEvent(Level.Finer, "Actions active", ActiveTaskCount);
                     data.Add("End Time", currentTime);
-                    // The fault event carries the exception as its data and names the type by its
-                    // full name, unlike the short name used by other events.
+                    // The fault event carries the exception as its data; the end event closes the
+                    // begin event under the same short name.
                     tracer.InstantEvent(Level.Warning, status.Result, $"{taskRunnableType} {status.CurrentStatus} {task.Id}");
-                    tracer.EndEvent(Level.Info, task.Runnable.GetType().ToString(), data);
+                    tracer.EndEvent(Level.Info, taskRunnableType, data);
                     break;
             }
         }

@@ -216,6 +216,7 @@ namespace BraroTec.ProcessingService.Core
                 {
                     // Unknown Ids are skipped silently and are not included in the returned array.
                     if (!idToTaskMapping.TryGetValue(id, out var priorityTask)) continue;
+                    if (!PriorityTaskStatuses.Final.Contains(priorityTask.Status)) continue;
                     if (RemoveInternal(priorityTask)) removedIds.Add(id);
                 }
                 finally

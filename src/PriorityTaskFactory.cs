@@ -78,9 +78,14 @@ namespace BraroTec.ProcessingService.Core
             Guard.CheckForNull(taskRecord, nameof(taskRecord));
             Guard.CheckForNull(taskRecord.RunnableParameters, nameof(taskRecord.RunnableParameters));
 
-            // A fresh id is given, so the stored ids of restored parents and children no longer
-            // match the in-memory ids.
-            int newId = GetNewId();
+            // The record's id is kept, so restored children find their parents by their stored
+            // ids; ids handed out later stay above it.
+            int newId = taskRecord.Id;
+            int lastIdSeen;
+            while ((lastIdSeen = Volatile.Read(ref lastId)) < newId &&
+                   Interlocked.CompareExchange(ref lastId, newId, lastIdSeen) != lastIdSeen)
+            {
+            }
 
             // Parents not found are ignored; the task gets only the parents that were found and so
             // may run without waiting for missing ones.

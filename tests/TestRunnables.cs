@@ -13,7 +13,7 @@ using Xunit;
 namespace BraroTec.ProcessingService.Core.Tests
 {
     /// <summary>
-    /// A runnable whose work is given by the test.
+    /// A runnable whose work is given by the test; it reports no progress.
     /// </summary>
     public class DelegateRunnable : IRunnable
     {
@@ -24,7 +24,7 @@ namespace BraroTec.ProcessingService.Core.Tests
             this.work = work;
         }
 
-        public event EventHandler<ProgressChangedEventArgs> ProgressChanged;
+        public event EventHandler<ProgressChangedEventArgs> ProgressChanged { add { } remove { } }
 
         public int TaskId { get; set; }
 

@@ -131,7 +131,8 @@ namespace BraroTec.ProcessingService.Core.DataAccess
 
         private void Dispose(bool disposing)
         {
-            // Only the repository is flushed; the handler on the queue's event is not detached.
+            // Detached first, so no removal reaches the repository after its final flush.
+            taskQueue.RemovedTasksEvent -= TaskQueue_TasksRemoved;
             lazyRepository?.Dispose();
             if (disposing) GC.SuppressFinalize(this);
         }

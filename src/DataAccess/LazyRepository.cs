@@ -48,17 +48,19 @@ namespace BraroTec.ProcessingService.Core.DataAccess
         {
             Guard.CheckForNull(objToSave, nameof(objToSave));
             var identifier = identifierSelector(objToSave);
-            lock (deleteLock)
-            {
-                // A save cancels a pending delete for the same key, so the object is not deleted
-                // after it has been saved again.
-                if (identifiersOfItemsToDelete.Contains(identifier))
-                {
-                    identifiersOfItemsToDelete.Remove(identifier);
-                }
-            }
+            // Both changes are made under the upsert lock, as in ScheduleForRemoval, so the key
+            // cannot end up in both pending collections.
             lock (upsertLock)
             {
+                lock (deleteLock)
+                {
+                    // A save cancels a pending delete for the same key, so the object is not deleted
+                    // after it has been saved again.
+                    if (identifiersOfItemsToDelete.Contains(identifier))
+                    {
+                        identifiersOfItemsToDelete.Remove(identifier);
+                    }
+                }
                 // Only the latest object for a key is kept; with ids 5, 5 and 7 scheduled, two
                 // items are written.
                 if (itemsToUpsert.ContainsKey(identifier))
@@ -84,12 +86,12 @@ namespace BraroTec.ProcessingService.Core.DataAccess
                         itemsToUpsert.Remove(identifierOfItemToRemove);
                     }
                 }
-            }
-            lock (deleteLock)
-            {
-                foreach (var identifierOfItemToRemove in identifiersOfItemsToRemove)
+                lock (deleteLock)
                 {
-                    identifiersOfItemsToDelete.Add(identifierOfItemToRemove);
+                    foreach (var identifierOfItemToRemove in identifiersOfItemsToRemove)
+                    {
+                        identifiersOfItemsToDelete.Add(identifierOfItemToRemove);
+                    }
                 }
             }
             savingTimer.Schedule();

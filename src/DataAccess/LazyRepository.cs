@@ -98,8 +98,9 @@ namespace BraroTec.ProcessingService.Core.DataAccess
         }
 
         /// <summary>
-        /// Deletes run before upserts, and each pending set is copied and cleared under its own
-        /// lock so writes to the database happen outside the locks.
+        /// Deletes run before upserts, and each pending set is copied under its own lock so writes
+        /// to the database happen outside the locks; only what was written is then dropped, so a
+        /// failed write stays pending.
         /// </summary>
         public void SaveAllWaitingImmediately()
         {
@@ -107,18 +108,27 @@ namespace BraroTec.ProcessingService.Core.DataAccess
             lock (deleteLock)
             {
                 identifiersOfItemsToRemove = identifiersOfItemsToDelete.ToArray();
-                identifiersOfItemsToDelete.Clear();
             }
-            // If Remove throws, the cleared delete keys are lost and the upserts are not saved.
             repository.Remove(identifiersOfItemsToRemove);
+            lock (deleteLock)
+            {
+                identifiersOfItemsToDelete.ExceptWith(identifiersOfItemsToRemove);
+            }
 
-            TObj[] itemsToSave;
+            KeyValuePair<TKey, TObj>[] itemsToSave;
             lock (upsertLock)
             {
-                itemsToSave = itemsToUpsert.Values.ToArray();
-                itemsToUpsert.Clear();
+                itemsToSave = itemsToUpsert.ToArray();
             }
-            repository.Save(itemsToSave);
+            repository.Save(itemsToSave.Select(x => x.Value));
+            lock (upsertLock)
+            {
+                // A pair is dropped only while it still holds the saved object, so a newer one stays.
+                foreach (var savedItem in itemsToSave)
+                {
+                    ((ICollection<KeyValuePair<TKey, TObj>>)itemsToUpsert).Remove(savedItem);
+                }
+            }
         }
 
         public void Dispose()

@@ -151,12 +151,7 @@ namespace BraroTec.ProcessingService.Core
 
         public override bool Equals(object obj)
         {
-            if (obj == null)
-                return false;
-
-            PriorityTask priorityTask;
-
-            if ((priorityTask = (obj as PriorityTask)) != null)
+            if (obj is PriorityTask priorityTask)
                 return Id == priorityTask.Id;
             return false;
         }

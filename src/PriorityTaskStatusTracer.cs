@@ -57,25 +57,25 @@ namespace BraroTec.ProcessingService.Core
             PriorityTask.StatusChanged -= PriorityTask_StatusChanged;
         }
 
-        private static void PriorityTask_StatusChanged(object sender, StatusChangedEventArgs status)
+        private static void PriorityTask_StatusChanged(object sender, StatusChangedEventArgs args)
         {
             var task = sender as PriorityTask;
             var data = new Dictionary<string, string> {{"Id", task.Id.ToString()}};
             string taskRunnableType = task.Runnable.GetType().Name;
             string currentTime = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss.fff");
-            switch (status.CurrentStatus)
+            switch (args.CurrentStatus)
             {
                 case PriorityTaskStatus.Queued:
                     tracer.CounterEvent(Level.Finer, "Actions queued", Interlocked.Increment(ref queued));
                     tracer.CounterEvent(Level.Finest, "Actions active", ActiveTaskCount);
                     data.Add("Time", currentTime);
-                    tracer.InstantEvent(Level.Finer, data, $"{taskRunnableType} {status.CurrentStatus}");
+                    tracer.InstantEvent(Level.Finer, data, $"{taskRunnableType} {args.CurrentStatus}");
                     break;
                 case PriorityTaskStatus.PreRunning:
                     tracer.CounterEvent(Level.Finer, "Actions queued", Interlocked.Decrement(ref queued));
                     tracer.CounterEvent(Level.Finer, "Actions scheduled", Interlocked.Increment(ref scheduled));
                     data.Add("Time", currentTime);
-                    tracer.InstantEvent(Level.Finer, data, $"{taskRunnableType} {status.CurrentStatus}");
+                    tracer.InstantEvent(Level.Finer, data, $"{taskRunnableType} {args.CurrentStatus}");
                     break;
                 case PriorityTaskStatus.Running:
                     // The progress handler is attached at Running and removed again at each final
@@ -92,28 +92,28 @@ namespace BraroTec.ProcessingService.Core
                     tracer.CounterEvent(Level.Finer, "Actions succeeded", Interlocked.Increment(ref succeeded));
                     tracer.CounterEvent(Level.Finer, "Actions active", ActiveTaskCount);
                     data.Add("End time", currentTime);
-                    data.Add("Result", status.Result != null ? status.Result.ToString() : "null");
+                    data.Add("Result", args.Result != null ? args.Result.ToString() : "null");
                     tracer.EndEvent(Level.Info, taskRunnableType, data);
                     break;
                 case PriorityTaskStatus.Canceled:
                     data.Add("Time", currentTime);
-                    tracer.InstantEvent(Level.Info, data, $"{taskRunnableType} {status.CurrentStatus}");
+                    tracer.InstantEvent(Level.Info, data, $"{taskRunnableType} {args.CurrentStatus}");
                     // Cancelling from Running closes the begin event that was opened at Running;
                     // earlier statuses only reverse their own counter.
-                    if (status.PreviousStatus == PriorityTaskStatus.Running)
+                    if (args.PreviousStatus == PriorityTaskStatus.Running)
                     {
                         task.Runnable.ProgressChanged -= Runnable_ProgressChanged;
                         tracer.CounterEvent(Level.Finer, "Actions running", Interlocked.Decrement(ref running));
-                        var data2 = new Dictionary<string, string> { { "Id", task.Id.ToString() }, { "End Time", currentTime } };
-                        tracer.EndEvent(Level.Info, taskRunnableType, data2);
+                        var endData = new Dictionary<string, string> { { "Id", task.Id.ToString() }, { "End Time", currentTime } };
+                        tracer.EndEvent(Level.Info, taskRunnableType, endData);
                     }
                     else
                     {
-                        if (status.PreviousStatus == PriorityTaskStatus.Queued)
+                        if (args.PreviousStatus == PriorityTaskStatus.Queued)
                         {
                             tracer.CounterEvent(Level.Finer, "Actions queued", Interlocked.Decrement(ref queued));
                         }
-                        if (status.PreviousStatus == PriorityTaskStatus.PreRunning)
+                        if (args.PreviousStatus == PriorityTaskStatus.PreRunning)
                         {
                             tracer.CounterEvent(Level.Finer, "Actions scheduled", Interlocked.Decrement(ref scheduled));
                         }
@@ -129,7 +129,7 @@ namespace BraroTec.ProcessingService.Core
                     data.Add("End Time", currentTime);
                     // The fault event carries the exception as its data; the end event closes the
                     // begin event under the same short name.
-                    tracer.InstantEvent(Level.Warning, status.Result, $"{taskRunnableType} {status.CurrentStatus} {task.Id}");
+                    tracer.InstantEvent(Level.Warning, args.Result, $"{taskRunnableType} {args.CurrentStatus} {task.Id}");
                     tracer.EndEvent(Level.Info, taskRunnableType, data);
                     break;
             }

@@ -61,13 +61,13 @@ namespace BraroTec.ProcessingService.Core
         {
             Guard.CheckForNull(taskParameters, nameof(taskParameters));
 
-            var task = RunnableFactory.Create(taskParameters);
+            var runnable = RunnableFactory.Create(taskParameters);
 
-            if (task == null)
+            if (runnable == null)
                 throw new ArgumentException($"Could not find a task implementation for " +
                                             $"task parameters of type '{taskParameters.GetType()}'.");
 
-            return CreateAndSchedule(task, priority, job, parents);
+            return CreateAndSchedule(runnable, priority, job, parents);
         }
         /// <summary>
         /// Restores a task from a persisted record with the record's own status, bypassing the
@@ -80,10 +80,10 @@ namespace BraroTec.ProcessingService.Core
 
             // The record's id is kept, so restored children find their parents by their stored
             // ids; ids handed out later stay above it.
-            int newId = taskRecord.Id;
+            int id = taskRecord.Id;
             int lastIdSeen;
-            while ((lastIdSeen = Volatile.Read(ref lastId)) < newId &&
-                   Interlocked.CompareExchange(ref lastId, newId, lastIdSeen) != lastIdSeen)
+            while ((lastIdSeen = Volatile.Read(ref lastId)) < id &&
+                   Interlocked.CompareExchange(ref lastId, id, lastIdSeen) != lastIdSeen)
             {
             }
 
@@ -91,14 +91,14 @@ namespace BraroTec.ProcessingService.Core
             // may run without waiting for missing ones.
             var (parents, parentsNotFound) = queueManager.TryGetByIds(taskRecord.ParentIds);
 
-            var task = RunnableFactory.Create(taskRecord.RunnableParameters);
+            var runnable = RunnableFactory.Create(taskRecord.RunnableParameters);
 
-            if (task == null)
+            if (runnable == null)
                 throw new ArgumentException($"Could not find a task implementation for " +
                                             $"task parameters of type '{taskRecord.RunnableParameters.GetType()}'.");
 
-            var priorityTask = new PriorityTask(newId, taskRecord.Status, task, taskRecord.Priority, taskRecord.Group, parents);
-            task.TaskId = newId;
+            var priorityTask = new PriorityTask(id, taskRecord.Status, runnable, taskRecord.Priority, taskRecord.Group, parents);
+            runnable.TaskId = id;
 
             if (queueManager.Add(priorityTask))
                 return priorityTask;

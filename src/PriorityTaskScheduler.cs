@@ -183,8 +183,8 @@ namespace BraroTec.ProcessingService.Core
 
                 // Computed after the live-tracking pass, so tasks started there already count as
                 // running. Example: a maximum of 4 with 3 running leaves 1.
-                int maxNumberOfParalellTasksToRunNow = MaxNumberOfParalellProcessedTasks - queueManager.RunningCount;
-                if (maxNumberOfParalellTasksToRunNow <= 0) return;
+                int maxNumberOfParallelTasksToRunNow = MaxNumberOfParalellProcessedTasks - queueManager.RunningCount;
+                if (maxNumberOfParallelTasksToRunNow <= 0) return;
 
                 int numberOfTasksProcessedNow = 0;
                 foreach (var task in queueManager.GetAllQueuedTasksSortedByPriority())
@@ -194,7 +194,7 @@ namespace BraroTec.ProcessingService.Core
 
                     // Counts only tasks actually started; a task blocked by its parents does not
                     // use up a slot.
-                    if (numberOfTasksProcessedNow >= maxNumberOfParalellTasksToRunNow)
+                    if (numberOfTasksProcessedNow >= maxNumberOfParallelTasksToRunNow)
                         return;
                 }
             }

@@ -12,7 +12,7 @@ namespace BraroTec.ProcessingService.Core
     /// </summary>
     public static class RunnableFactory
     {
-        private static readonly Dictionary<Type, Type> parametersTypesToRunableTypes =
+        private static readonly Dictionary<Type, Type> parametersTypesToRunnableTypes =
             new Dictionary<Type, Type>();
 
         public static void AddAssembly(Assembly assembly)
@@ -35,12 +35,12 @@ namespace BraroTec.ProcessingService.Core
 
         public static IParametrizableRunnable<TaskParameters> Create(TaskParameters parameters)
         {
-            if (parametersTypesToRunableTypes.ContainsKey(parameters.GetType()))
+            if (parametersTypesToRunnableTypes.ContainsKey(parameters.GetType()))
             {
                 var type = parameters.GetType();
                 // The runnable type needs a public parameterless constructor; the cast gives null
                 // unless it can be used as IParametrizableRunnable of TaskParameters.
-                var runnable = Activator.CreateInstance(parametersTypesToRunableTypes[type])
+                var runnable = Activator.CreateInstance(parametersTypesToRunnableTypes[type])
                     as IParametrizableRunnable<TaskParameters>;
                 runnable.FromParameters(parameters);
                 return runnable;
@@ -60,7 +60,7 @@ namespace BraroTec.ProcessingService.Core
 
                         // A later registration for the same parameter type replaces the earlier
                         // one; only the first matching interface of each type counts.
-                        parametersTypesToRunableTypes[genericType] = type;
+                        parametersTypesToRunnableTypes[genericType] = type;
                         break;
                     }
                 }
